@@ -1,5 +1,6 @@
 // Stand-in for the BepInEx loader: the plug-in's base class, its log and its settings file.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -58,12 +59,17 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         readonly string path;
-        public ConfigFile(string path) { this.path = path; }
+        readonly List<string> lines;
+
+        public ConfigFile(string path)
+        {
+            this.path = path;
+            lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+        }
 
         /// <summary>Reads the key's value from the file, or writes the default there when the key is missing.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new System.Collections.Generic.List<string>();
             int start = lines.IndexOf("[" + section + "]"), end = start < 0 ? -1 : lines.FindIndex(start + 1, l => l.StartsWith("["));
             if (end < 0) end = lines.Count;
             for (int i = start + 1; start >= 0 && i < end; i++)
@@ -72,7 +78,7 @@ namespace BepInEx.Configuration
                 if (pair.Length == 2 && pair[0].Trim() == key)
                     return new ConfigEntry<T> { Value = (T)Convert.ChangeType(pair[1].Trim(), typeof(T), CultureInfo.InvariantCulture) };
             }
-            if (start < 0) lines.AddRange(new[] { "", "[" + section + "]" });
+            if (start < 0) lines.Add("[" + section + "]");
             lines.InsertRange(start < 0 ? lines.Count : end, new[] { "", "## " + description,
                 key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture) });
             Directory.CreateDirectory(Path.GetDirectoryName(path));
