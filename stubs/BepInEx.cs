@@ -70,16 +70,21 @@ namespace BepInEx.Configuration
         /// <summary>Reads the key's value from the file, or writes the default there when the key is missing.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            int start = lines.IndexOf("[" + section + "]"), end = start < 0 ? -1 : lines.FindIndex(start + 1, l => l.StartsWith("["));
+            int start = lines.IndexOf("[" + section + "]");
+            if (start < 0)
+            {
+                lines.Add("[" + section + "]");
+                start = lines.Count - 1;
+            }
+            int end = lines.FindIndex(start + 1, l => l.StartsWith("["));
             if (end < 0) end = lines.Count;
-            for (int i = start + 1; start >= 0 && i < end; i++)
+            for (int i = start + 1; i < end; i++)
             {
                 string[] pair = lines[i].Split(new[] { '=' }, 2);
                 if (pair.Length == 2 && pair[0].Trim() == key)
                     return new ConfigEntry<T> { Value = (T)Convert.ChangeType(pair[1].Trim(), typeof(T), CultureInfo.InvariantCulture) };
             }
-            if (start < 0) lines.Add("[" + section + "]");
-            lines.InsertRange(start < 0 ? lines.Count : end, new[] { "", "## " + description,
+            lines.InsertRange(end, new[] { "", "## " + description,
                 key + " = " + Convert.ToString(defaultValue, CultureInfo.InvariantCulture) });
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllLines(path, lines);
